@@ -149,7 +149,7 @@ namespace solbeBex.SyncWCFChannelGenerator
                 //Имя открытого файла без .cs плюс Synced
                 var csFileName = fi.Name.Replace(".cs", string.Empty) + "Synced.cs";
 
-                var newCSFile = currentDir + '\\' + csFileName;
+                var newCSFile = Path.Combine(currentDir, csFileName);
 
                 // FileMode.Create overwrites an earlier generated file of the same name.
                 using (var fileStream = new FileStream(newCSFile, FileMode.Create))
